@@ -51,6 +51,11 @@ namespace pelnetra.ViewModels
             // 메인 창 열기
             OpenMainWindowCommand = new RelayCommand(() =>
             {
+                var main = System.Windows.Application.Current?.MainWindow;
+                if (main == null) return;
+                main.Show();
+                if (main.WindowState == System.Windows.WindowState.Minimized) main.WindowState = System.Windows.WindowState.Normal;
+                main.Activate();
             });
         }
 

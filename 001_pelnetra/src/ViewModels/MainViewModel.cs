@@ -700,6 +700,16 @@ namespace pelnetra.ViewModels
             _pollingTimer.Start();
         }
 
+        /// <summary>로그아웃 시 호스트가 호출: 폴링·알림을 멈추고 ApiService 정적 이벤트 구독 해제.</summary>
+        public void StopPolling()
+        {
+            _pollingTimer.Stop();
+            _prefetchTimer.Stop();
+            StopNotification();
+            ApiService.SessionExpired -= OnSessionExpired;
+            ApiService.ShopBlocked -= OnShopBlocked;
+        }
+
         private void StartPrefetchTimer()
         {
             // Every 30 seconds the prefetch refreshes the cached recent completed orders.
@@ -1047,6 +1057,7 @@ namespace pelnetra.ViewModels
             else if (tabName == "Completed")
             {
                 CurrentTab = TabType.Completed;
+                if (_cachedCompletedOrders.Count > 0) UpdateObservableCollection(CompletedOrders, _cachedCompletedOrders);
                 ResetCompletedPagination();
                 RefreshOrders(); // Fetch completed
             }

@@ -21,7 +21,7 @@ namespace pelnetra.Views
             _printService = printService;
 
             AddrText.Text = _order.Address;
-            TimeText.Text = _order.PickupTime + "까지 수거 희망";
+            TimeText.Text = _order.PickupTimeRangeText + "까지 수거 희망";
 
             // WorkArea leaves out the taskbar. With the XAML Width of 320, a work area ending at x
             // 1920 puts Left at 1600.
