@@ -20,8 +20,9 @@ public static class Setup
     [ModuleInitializer]
     public static void Init()
     {
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Home, "data"));
+        // The folders must exist: GetFolderPath returns "" for a missing one.
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(Home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Home, "data")).FullName);
         Environment.SetEnvironmentVariable("PELNETRA_API_URL", $"http://127.0.0.1:{Port}/pos_api/");
         RestartServer();
     }
