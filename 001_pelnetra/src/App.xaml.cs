@@ -28,12 +28,8 @@ namespace pelnetra
             base.OnStartup(e);
             _beatTimer.Tick += (s, a) => ClientHeartbeatService.ReportEvent("beat", "");
 
-            bool live = false;
-            try
-            {
-                live = ApiService.RestoreSavedToken() && await new ApiService().CheckSessionAsync() == true;
-            }
-            catch { }
+            // Neither call throws: a missing token gives false, an unreachable server null.
+            bool live = ApiService.RestoreSavedToken() && await new ApiService().CheckSessionAsync() == true;
             if (live) ShowMain(); else ShowLogin();
 
             var updateService = new UpdateService();
@@ -98,7 +94,7 @@ namespace pelnetra
             _loggingOut = true;
             _beatTimer.Stop();
             _mainVm.StopPolling();
-            try { await new ApiService().LogoutAsync(); } catch { }
+            await new ApiService().LogoutAsync();   // logs its own failures and always forgets the token
             _iconWindow?.Close();
             _mainWindow?.CloseForLogout();
             _mainVm = null;

@@ -25,7 +25,8 @@ namespace pelnetra.Views
             Top = workArea.Bottom - Height - 8;
 
             var timer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(Math.Max(1, seconds)) };
-            timer.Tick += (s, e) => { timer.Stop(); Close(); };
+            timer.Tick += (s, e) => Close();
+            Closed += (s, e) => timer.Stop();   // also when closed early by a click
             timer.Start();
         }
 
