@@ -3,8 +3,8 @@
  * file is missing it falls back to repeated system beeps. Each new playback stops the previous one
  * and registers a fresh TaskCompletionSource under a lock. That task finishes when the last repeat
  * ends, and it is canceled by Stop, by a media failure, or, in the file path, by CancelRepeat at
- * the next pause. The MediaPlayer is created and torn down on the WPF dispatcher, so
- * Application.Current must exist.
+ * the next pause or at the end of the pause in progress. The MediaPlayer is created and torn
+ * down on the WPF dispatcher, so Application.Current must exist.
  */
 using System;
 using System.IO;
@@ -135,8 +135,14 @@ namespace pelnetra.Services
                         await Task.Delay(2000);
 
                         // During the delay, Stop or a new Play may have cleared or replaced the
-                        // player, and this handler then leaves it alone.
-                        if (_currentPlayer != s || _cancelRepeat) return;
+                        // player, and this handler then leaves it alone; a CancelRepeat during the
+                        // delay stops this playback as at the top of the handler.
+                        if (_currentPlayer != s) return;
+                        if (_cancelRepeat)
+                        {
+                            StopCurrentPlayback(true);
+                            return;
+                        }
 
                         if (playedCount < repeatCount - 1)
                         {
