@@ -303,8 +303,11 @@ namespace pelnetra.Services
 
             var error = new PosApiException(code, message, httpStatus, serverStatus);
 
-            // 로그인이 풀림 — 토큰을 지우고 한 번만 알린다.
-            if (auth && error.IsAuthError && Interlocked.Exchange(ref _sessionExpiredRaised, 1) == 0)
+            // 로그인이 풀림 — 토큰을 지우고 한 번만 알린다. A reply to a token that a new login
+            // has since replaced leaves the new token alone.
+            bool sameToken;
+            lock (TokenLock) sameToken = _token == token;
+            if (auth && error.IsAuthError && sameToken && Interlocked.Exchange(ref _sessionExpiredRaised, 1) == 0)
             {
                 lock (TokenLock) _token = "";
                 TokenStore.Clear();

@@ -96,12 +96,13 @@ namespace pelnetra.Services
             if (!File.Exists(soundPath))
             {
                 // Missing file: beeps repeatCount times, 2 seconds apart, on a pool thread; with 3
-                // repeats the task completes after about 6 seconds.
+                // repeats the task completes after about 6 seconds. A Stop or a new Play cancels
+                // this task, and the loop then stops beeping.
                 Task.Run(async () =>
                 {
                     for (var i = 0; i < repeatCount; i++)
                     {
-                        if (_cancelRepeat) break;
+                        if (_cancelRepeat || playbackTcs.Task.IsCompleted) break;
                         SystemSounds.Beep.Play();
                         await Task.Delay(2000);
                     }

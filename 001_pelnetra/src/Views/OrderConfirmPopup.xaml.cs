@@ -402,8 +402,12 @@ namespace pelnetra.Views
                 double ownh = ActualHeight > 0 ? ActualHeight : 640;
                 // With the owner at Left 100 and Width 1000 and a popup 460 wide, Left is 100 +
                 // (1000 - 460) / 2 = 370.
-                Left = Owner.Left + (Owner.Width - ownw) / 2;
-                Top = Owner.Top + (Owner.Height - ownh) / 2;
+                // A maximized owner's Left, Top, Width and Height are its restored bounds, so the
+                // work area it fills is used instead.
+                var area = Owner.WindowState == WindowState.Maximized ? SystemParameters.WorkArea
+                    : new Rect(Owner.Left, Owner.Top, Owner.Width, Owner.Height);
+                Left = area.Left + (area.Width - ownw) / 2;
+                Top = area.Top + (area.Height - ownh) / 2;
             }
         }
 
