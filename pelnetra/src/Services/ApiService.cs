@@ -777,8 +777,8 @@ namespace pelnetra.Services
             {
                 // Any presence in the new tab is reported as 1, whatever the row's own status
                 // code.
-                var visible10 = await GetOrdersByStatusAsync(1, completedFetchLimit: 20);
-                if (visible10.Any(o => o.OrderId == orderId)) return 1;
+                var pending = await GetOrdersByStatusAsync(1, completedFetchLimit: 20);
+                if (pending.Any(o => o.OrderId == orderId)) return 1;
                 // Only the latest 200 completed orders are searched, with no date, so an older
                 // order gives null just like a failed lookup.
                 var completed = await GetOrdersByStatusAsync(10, completedFetchLimit: 200);

@@ -136,7 +136,7 @@ namespace pelnetra.Services
                     port.Open();
                     // On .NET Core and later, the code pages provider must be registered before
                     // GetEncoding can return euc-kr.
-                    System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                     Encoding enc = Encoding.GetEncoding("euc-kr");
                     List<byte> cmds = new List<byte>();
 
@@ -231,8 +231,8 @@ namespace pelnetra.Services
                     cmds.AddRange(new byte[] { 0x1D, 0x21, 0x01 }); // Double Width
                     // The shop name from the order wins, and branchName is used only when that
                     // name is null or empty.
-                    string fallbackName = string.IsNullOrEmpty(order.ShopName) ? branchName : order.ShopName;
-                    cmds.AddRange(enc.GetBytes(fallbackName + "\n"));
+                    string shopName = string.IsNullOrEmpty(order.ShopName) ? branchName : order.ShopName;
+                    cmds.AddRange(enc.GetBytes(shopName + "\n"));
                     cmds.AddRange(new byte[] { 0x1D, 0x21, 0x00 }); // Normal Size
                     if (!string.IsNullOrEmpty(order.ShopTel))
                     {
@@ -268,7 +268,7 @@ namespace pelnetra.Services
                 using (SerialPort port = new SerialPort(portName, baudRate, Parity.None, 8, StopBits.One))
                 {
                     port.Open();
-                    System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+                    Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                     Encoding enc = Encoding.GetEncoding("euc-kr");
                     List<byte> cmds = new List<byte>();
 
@@ -279,8 +279,7 @@ namespace pelnetra.Services
                     // Title
                     cmds.AddRange(new byte[] { 0x1B, 0x61, 0x01 }); // Center Align
                     cmds.AddRange(new byte[] { 0x1D, 0x21, 0x01 }); // Double Width
-                    string msg = "빨래박스앱 포스의 테스트 출력입니다.";
-                    cmds.AddRange(enc.GetBytes(msg + "\n"));
+                    cmds.AddRange(enc.GetBytes("빨래박스앱 포스의 테스트 출력입니다.\n"));
                     cmds.AddRange(new byte[] { 0x1D, 0x21, 0x00 }); // Normal Size
 
                     cmds.AddRange(enc.GetBytes("\n\n"));

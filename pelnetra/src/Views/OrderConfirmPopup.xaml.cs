@@ -211,10 +211,9 @@ namespace pelnetra.Views
                 BorderThickness = new Thickness(0)
             };
 
-            var hoverBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(hoverColor));
             // The template replaces the default button chrome, so only the rounded border and the
             // centered content are drawn.
-            btn.Template = CreateRoundedButtonTemplate(hoverBrush.Color);
+            btn.Template = CreateRoundedButtonTemplate((Color)ColorConverter.ConvertFromString(hoverColor));
 
             return btn;
         }
@@ -356,7 +355,7 @@ namespace pelnetra.Views
         /// Maps a store cancel code to its sentence. This and the other two mappers return "기타" for
         /// a code with no case, including null.
         /// </summary>
-        private static string GetStoreCancelMsg(string? sc) => sc switch
+        private static string GetStoreCancelMsg(string? code) => code switch
         {
             "0" => "좌석/대기 혼잡 주문을 받을 수 없습니다.",
             "1" => "재료 소진 주문을 받을 수 없습니다.",
@@ -364,7 +363,7 @@ namespace pelnetra.Views
             _ => "기타"
         };
 
-        private static string GetTakeoutCancelMsg(string? sc) => sc switch
+        private static string GetTakeoutCancelMsg(string? code) => code switch
         {
             "0" => "재료 소진으로 주문을 받을 수 없습니다.",
             "1" => "포장 준비 지연으로 주문을 받을 수 없습니다.",
@@ -372,7 +371,7 @@ namespace pelnetra.Views
             _ => "기타"
         };
 
-        private static string GetDeliveryCancelMsg(string? sc) => sc switch
+        private static string GetDeliveryCancelMsg(string? code) => code switch
         {
             "0" => "배달가능지역이 아닙니다.",
             "1" => "배달 지연으로 주문을 받을 수 없습니다.",
@@ -398,16 +397,16 @@ namespace pelnetra.Views
             {
                 // ActualWidth can still be 0 at this point, so the XAML size of 460 by 640 is used
                 // as the fallback.
-                double ownw = ActualWidth > 0 ? ActualWidth : 460;
-                double ownh = ActualHeight > 0 ? ActualHeight : 640;
+                double popupWidth = ActualWidth > 0 ? ActualWidth : 460;
+                double popupHeight = ActualHeight > 0 ? ActualHeight : 640;
                 // With the owner at Left 100 and Width 1000 and a popup 460 wide, Left is 100 +
                 // (1000 - 460) / 2 = 370.
                 // A maximized owner's Left, Top, Width and Height are its restored bounds, so the
                 // work area it fills is used instead.
                 var area = Owner.WindowState == WindowState.Maximized ? SystemParameters.WorkArea
                     : new Rect(Owner.Left, Owner.Top, Owner.Width, Owner.Height);
-                Left = area.Left + (area.Width - ownw) / 2;
-                Top = area.Top + (area.Height - ownh) / 2;
+                Left = area.Left + (area.Width - popupWidth) / 2;
+                Top = area.Top + (area.Height - popupHeight) / 2;
             }
         }
 
@@ -418,10 +417,10 @@ namespace pelnetra.Views
         public static (bool Confirmed, string Receipt1, string Receipt3, string Selminute) Show(OrderDto order, OrderPopupMode mode)
         {
             var popup = new OrderConfirmPopup(order, mode);
-            if (System.Windows.Application.Current?.MainWindow != null &&
-                System.Windows.Application.Current.MainWindow.IsVisible)
+            if (Application.Current?.MainWindow != null &&
+                Application.Current.MainWindow.IsVisible)
             {
-                popup.Owner = System.Windows.Application.Current.MainWindow;
+                popup.Owner = Application.Current.MainWindow;
                 // Manual placement lets Window_Loaded center the popup over the main window.
                 popup.WindowStartupLocation = WindowStartupLocation.Manual;
             }
