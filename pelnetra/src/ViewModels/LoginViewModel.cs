@@ -75,13 +75,10 @@ namespace pelnetra.ViewModels
             try
             {
                 var loginResult = await _apiService.LoginAsync(Username, Password, IsAutoLogin);
-                var result = loginResult.Success;
-                var shopNum = loginResult.ShopNum;
-                var error = loginResult.Error;
 
                 // A success flag with an empty shop number counts as failure and shows the
                 // returned error.
-                if (result && !string.IsNullOrEmpty(shopNum))
+                if (loginResult.Success && !string.IsNullOrEmpty(loginResult.ShopNum))
                 {
                     ErrorMessage = "";
                     Password = ""; // 보안을 위해 비밀번호 초기화
@@ -92,7 +89,7 @@ namespace pelnetra.ViewModels
                     {
                         Username = IsAutoLogin ? Username : "",
                         IsAutoLogin = IsAutoLogin,
-                        ShopId = shopNum,
+                        ShopId = loginResult.ShopNum,
                         ShopName = loginResult.ShopName ?? "",
                         ShopSub = loginResult.ShopDomainId ?? ""
                     };
@@ -103,7 +100,7 @@ namespace pelnetra.ViewModels
                 else
                 {
                     // A null error clears the message, so HasError stays false.
-                    ErrorMessage = error ?? "";
+                    ErrorMessage = loginResult.Error ?? "";
                     OnLoginResult?.Invoke(false);
                 }
             }

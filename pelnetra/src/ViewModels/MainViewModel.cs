@@ -47,7 +47,7 @@ namespace pelnetra.ViewModels
         /// </summary>
         private ObservableCollection<OrderDto> _completedOrders = new ObservableCollection<OrderDto>();
 
-        // New Config Structure
+        // Settings
         private AppConfig _config = new AppConfig();
         /// <summary>
         /// Holds the logged-in shop's identity. It is read for the window title, for the admin page
@@ -695,7 +695,7 @@ namespace pelnetra.ViewModels
         {
             // Each tick awaits a full RefreshOrders, covering the pending fetch, the completed
             // fetch on that tab, server info and auto-accept checks.
-            _pollingTimer.Interval = TimeSpan.FromSeconds(5); // 5초마다 확인 (의뢰: 5 sec)
+            _pollingTimer.Interval = TimeSpan.FromSeconds(5); // 5초마다 확인
             _pollingTimer.Tick += async (s, e) => await RefreshOrders();
             _pollingTimer.Start();
         }
@@ -735,10 +735,9 @@ namespace pelnetra.ViewModels
                 // requests. Failures here are ignored and do not count toward the connection
                 // warning.
                 var list = await _apiService.GetOrdersByStatusAsync(10, null, CompletedPageSize);
-                var snapshot = list;
                 Application.Current.Dispatcher.Invoke(() =>
                 {
-                    _cachedCompletedOrders = snapshot;
+                    _cachedCompletedOrders = list;
                 });
             }
             catch { /* 조용히 무시 */ }
@@ -781,7 +780,7 @@ namespace pelnetra.ViewModels
                     UpdateObservableCollection(PendingOrders, newPendingOrders);
                     OnPendingOrderCountChanged?.Invoke(PendingOrders.Count);
 
-                    // [상세 패널 행 되돌림 수정] 재fetch로 같은 내역의 새 DTO가 오면 상세 패널은 이전(옛 행) DTO를 그대로 참조하게 됨.
+                    // 재fetch로 같은 내역의 새 DTO가 오면 상세 패널은 이전(옛 행) DTO를 그대로 참조하게 됨.
                     // ListBox는 새 아이템으로 잡히다 옛 아이템으로 되돌아가는 현상 → 같은 주문의 갱신된 원본 객체로 바인딩 연결만 유지
                     if (preserveId != null)
                     {
@@ -822,11 +821,8 @@ namespace pelnetra.ViewModels
                         date = DateTime.Today.AddDays(-1); // Yesterday
                     }
                     
-                    // Requests status 10 for the chosen day with the cumulative limit. The
-                    // variable is reused, but from here it holds completed orders.
-                    newPendingOrders = await _apiService.GetOrdersByStatusAsync(10, date, _completedFetchLimit);
-
-                    var newCompletedOrders = newPendingOrders;
+                    // Requests status 10 for the chosen day with the cumulative limit.
+                    var newCompletedOrders = await _apiService.GetOrdersByStatusAsync(10, date, _completedFetchLimit);
                     Application.Current.Dispatcher.Invoke(() =>
                     {
                         // The tab is checked again inside the dispatcher because the user may have
@@ -1879,7 +1875,7 @@ namespace pelnetra.ViewModels
                     long newest = list.Count > 0 ? list.Max(n => n.Id) : 0;
                     // Max keeps the latest notice id from going backwards if the list comes back
                     // shorter than the poll suggested.
-                    _noticeLatest = System.Math.Max(_noticeLatest, newest); // 폴링 info와 동기화
+                    _noticeLatest = Math.Max(_noticeLatest, newest); // 폴링 info와 동기화
                     _latestNoticeSubject = list.FirstOrDefault(n => n.Id == newest)?.Subject ?? "";
                     // 공지 탭을 보고 있으면 즉시 읽음 처리
                     if (IsNoticesTab && newest > Config.LastReadNoticeId)
@@ -1992,7 +1988,7 @@ namespace pelnetra.ViewModels
                             success = true;
                             break;
                         }
-                        catch { System.Threading.Thread.Sleep(100); }
+                        catch { Thread.Sleep(100); }
                     }
 
                     if (success) CustomMessageBoxWindow.Show("클립보드에 복사되었습니다.", "알림");
