@@ -29,7 +29,7 @@ public sealed class UpdateFeed
     public string? LightSha256 { get; init; }
 
     /// <summary>
-    /// Compatibilidad con feeds Light/Full anteriores.
+    /// Kept for feeds from before the light and full links.
     /// </summary>
     [JsonPropertyName("url")]
     public string? Url { get; init; }

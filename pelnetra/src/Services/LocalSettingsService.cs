@@ -8,6 +8,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
 using Newtonsoft.Json;
 using pelnetra.Models;
@@ -134,7 +135,7 @@ namespace pelnetra.Services
     {
         public override bool CanConvert(Type objectType)
         {
-            return objectType == typeof(System.Collections.ObjectModel.ObservableCollection<PrinterConfig>);
+            return objectType == typeof(ObservableCollection<PrinterConfig>);
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object? existingValue, JsonSerializer serializer)
@@ -143,16 +144,16 @@ namespace pelnetra.Services
             // A JSON null for the list becomes an empty collection rather than null.
             if (list == null)
             {
-                return new System.Collections.ObjectModel.ObservableCollection<PrinterConfig>();
+                return new ObservableCollection<PrinterConfig>();
             }
 
-            return new System.Collections.ObjectModel.ObservableCollection<PrinterConfig>(list);
+            return new ObservableCollection<PrinterConfig>(list);
         }
 
         public override void WriteJson(JsonWriter writer, object? value, JsonSerializer serializer)
         {
             // Anything that is not such a collection is written as an empty array.
-            if (value is System.Collections.ObjectModel.ObservableCollection<PrinterConfig> collection)
+            if (value is ObservableCollection<PrinterConfig> collection)
             {
                 serializer.Serialize(writer, collection);
             }

@@ -7,6 +7,7 @@ using System;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
+using pelnetra.Infrastructure;
 
 namespace pelnetra.Services
 {
@@ -50,7 +51,7 @@ namespace pelnetra.Services
             catch (Exception ex)
             {
                 // 복호화 실패(다른 계정/손상) — 옛 설정 파일의 토큰으로 폴백하지 않는다
-                Infrastructure.LogHelper.Log($"[TokenStore] 토큰을 읽지 못함(다시 로그인 필요): {ex.GetType().Name}");
+                LogHelper.Log($"[TokenStore] 토큰을 읽지 못함(다시 로그인 필요): {ex.GetType().Name}");
                 return "";
             }
         }
@@ -70,7 +71,7 @@ namespace pelnetra.Services
             }
             catch (Exception ex)
             {
-                Infrastructure.LogHelper.Log($"[TokenStore] 토큰 저장 실패: {ex.GetType().Name}");
+                LogHelper.Log($"[TokenStore] 토큰 저장 실패: {ex.GetType().Name}");
             }
         }
 
@@ -84,7 +85,7 @@ namespace pelnetra.Services
             }
             catch (Exception ex)
             {
-                Infrastructure.LogHelper.Log($"[TokenStore] 토큰 파일 삭제 실패: {ex.GetType().Name}");
+                LogHelper.Log($"[TokenStore] 토큰 파일 삭제 실패: {ex.GetType().Name}");
             }
         }
 

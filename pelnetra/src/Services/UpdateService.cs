@@ -9,7 +9,6 @@
 using pelnetra.Models;
 using Newtonsoft.Json;
 using System;
-using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;

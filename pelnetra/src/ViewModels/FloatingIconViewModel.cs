@@ -3,9 +3,9 @@
  * change notifications through BaseViewModel so bindings refresh. HasOrders is computed from the
  * count and is announced again only when the count actually changes.
  */
+using System.Windows;
 using System.Windows.Input;
 using pelnetra.Infrastructure;
-using pelnetra.Views;
 
 namespace pelnetra.ViewModels
 {
@@ -51,10 +51,10 @@ namespace pelnetra.ViewModels
             // 메인 창 열기
             OpenMainWindowCommand = new RelayCommand(() =>
             {
-                var main = System.Windows.Application.Current?.MainWindow;
+                var main = Application.Current?.MainWindow;
                 if (main == null) return;
                 main.Show();
-                if (main.WindowState == System.Windows.WindowState.Minimized) main.WindowState = System.Windows.WindowState.Normal;
+                if (main.WindowState == WindowState.Minimized) main.WindowState = WindowState.Normal;
                 main.Activate();
             });
         }

@@ -31,7 +31,7 @@ namespace pelnetra.Views
             }
             else
             {
-                MessageText.Visibility = System.Windows.Visibility.Collapsed;
+                MessageText.Visibility = Visibility.Collapsed;
             }
         }
 

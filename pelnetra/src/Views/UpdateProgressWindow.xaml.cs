@@ -3,8 +3,6 @@
  * installing and the app will restart.
  */
 using System.Windows;
-using pelnetra.Models;
-using pelnetra.Services;
 
 namespace pelnetra.Views
 {
